@@ -1,0 +1,292 @@
+using System;
+
+namespace DNIPonRPC
+{
+    public class DNIPonRPC
+    {
+
+        public const byte DLE = 0x10;
+        public const byte SOF = 0x1F;
+        public const byte EOF = 0x17;
+        public const byte RPC = 0x02;
+        public const byte STA = 0x03;
+        public const byte CMD = 0x04;
+        public const byte ACK = 0x06;
+        public const byte FF = 0x11;
+        public const int FC = 0xFFFF;
+
+        public short MinDnipLength
+        {
+            get { return minDnipLength; }
+            private set { minDnipLength = value; }
+        }
+
+        private short minDnipLength = 11;
+
+        const short  minRpcLength = 6;
+        /// <summary>
+        /// Worked size: a 3-byte payload with no DLE bytes gives 2 + 4 + 3 + 2 + 2 = 13 bytes.
+        /// </summary>
+        public byte[] AddDNIPtoRPC(byte[] RPCdata)
+        {
+            int index = 0;
+            byte[] crcByteArray = new byte[2];
+
+            // Worst case every payload byte is doubled, plus 10 for markers, header, escaped
+            // length and escaped CRC; the spare room is trimmed at the end.
+            byte[] buffer = new byte[RPCdata.Length * 2 + 10];
+
+            buffer[index++] = DLE; // DLE
+            buffer[index++] = SOF; // SOF
+            buffer[index++] = RPC; // RPC control char
+            buffer[index++] = FF;
+
+            // Any length or CRC byte equal to DLE is sent twice so the receiver cannot take it for
+            // a marker.
+            if ((byte)(RPCdata.Length >> 8) == DLE)
+            {
+                buffer[index++] = DLE;
+            }
+            buffer[index++] = (byte)(RPCdata.Length >> 8);  // Length
+
+            if ((byte)RPCdata.Length == DLE)
+            {
+                buffer[index++] = DLE;
+            }
+            buffer[index++] = (byte)RPCdata.Length;
+
+            for (int i = 0; i < RPCdata.Length; i++)
+            {
+                if (RPCdata[i] == DLE)
+                {
+                    buffer[index++] = RPCdata[i];
+
+                }
+                buffer[index++] =RPCdata[i];
+               
+            }
+            
+            // The CRC covers control, frame number, both length bytes and the unescaped payload,
+            // never the markers or the doubled DLEs.
+            byte[] crardata = new byte[RPCdata.Length + 4];
+            // Offset 2 skips DLE and SOF; the four header bytes are read from buffer, so this
+            // holds only while no length byte needed escaping before them.
+            Array.Copy(buffer, 2, crardata, 0, 4);
+            Array.Copy(RPCdata, RPCdata.GetLowerBound(0), crardata, 4, RPCdata.Length);
+
+            ushort calculatedCrc = CalculateCRC(crardata);
+           
+            // CRC goes high byte first.
+            crcByteArray[0] = (byte)(calculatedCrc >> 8);
+            crcByteArray[1] = (byte)calculatedCrc;
+
+            for (int i = 0; i < crcByteArray.Length; i++)
+            {
+                if (crcByteArray[i] == DLE)
+                {
+                    buffer[index++] = crcByteArray[i];
+                }
+                buffer[index++] = crcByteArray[i];
+            }
+            buffer[index++] = DLE; // DLE
+            buffer[index++] = EOF;
+
+            Array.Resize(ref buffer, index);
+
+            return buffer;
+
+        }
+
+
+
+        //reads valid DNIP messages
+        public byte extractValidDNIPMessage(ref byte[] DNIPdata) {
+
+            byte dataType = 0;
+
+            const byte SEARCH = 0x00;
+            const byte DATA = 0x01;
+            const byte END = 0x02;
+            const byte CALIDATE = 0x03;
+
+            int DLE_locate = 0;
+            int EOF_locate = 0;
+            byte  temp_dataType = 0;
+
+            int received_length = DNIPdata.Length;
+
+            byte[] validData = new byte[received_length];
+            int validDataIndex= 0;
+
+            // Inputs shorter than 11 bytes cannot hold a full frame and return 0 at once.
+            if (received_length >= minDnipLength)
+            {
+
+                byte operation = 0;
+
+                for (int i = 0; i < DNIPdata.Length - 1; i++)
+                {
+                    switch (operation)
+                    {
+                        case SEARCH:
+                            if (DNIPdata[i] == DLE && DNIPdata[i + 1] == SOF && i + 2 < DNIPdata.Length)
+                            {
+                                if (DNIPdata[i + 2] == RPC || DNIPdata[i + 2] == CMD || DNIPdata[i + 2] == STA)
+                                {
+                                    DLE_locate = i;
+                                    operation = DATA;
+
+                                    temp_dataType = DNIPdata[i + 2];
+                                    // Jumps to the last length byte; the loop increment then puts
+                                    // i on the first payload byte. The length bytes are taken raw,
+                                    // with no DLE unescaping.
+                                    i = i + 5; // data start after 6 bytes of preamble
+                                    break;
+                                }
+                                else
+                                {
+                                    // A start marker followed by an unknown control byte stops the
+                                    // whole scan.
+                                    operation = 0xFF;
+                                    i = DNIPdata.Length;
+                                    break;
+                                }
+                            }
+                            else
+                                break;
+                        case DATA:
+                            if (DNIPdata[i] == DLE && DNIPdata[i + 1] == DLE)
+                                {
+                                    i++;
+                                    validData[validDataIndex++] = DNIPdata[i];
+                                    break;
+                                }
+                            else if (DNIPdata[i] == DLE && DNIPdata[i + 1] == EOF)
+                            {
+                                // Both CRC bytes are collected into validData along with the
+                                // payload, so the closing marker needs at least two bytes.
+                                if (validDataIndex < 2)
+                                {
+                                    // Too short to hold the CRC
+                                    operation = 0xFF;
+                                    break;
+                                }
+                                EOF_locate = i;
+                                operation = END;
+                               //i skip EOF
+                                i--;
+                                validDataIndex -= 2; //skipping CRC
+                                break;
+                            }
+                            else
+                            {
+                                validData[validDataIndex++] = DNIPdata[i];
+                                break;
+                            }
+                        case END:
+                            // Length is big-endian at offsets 4 and 5 from the start marker; e.g.
+                            // 0x00 0x05 means five payload bytes.
+                            if ((DNIPdata[DLE_locate + 5] + ((int)DNIPdata[DLE_locate + 4] << 8)) == validDataIndex)
+                            {
+                                if ((temp_dataType == RPC) && (validDataIndex < minRpcLength))
+                                {
+                                    // Invalid RPC message
+                                    operation = 0xFF;
+                                    break;
+                                }
+                                operation = CALIDATE;
+
+                                // The step back plus the loop increment handle END and CALIDATE
+                                // without using up a byte.
+                                i--;
+                                break;
+                            }
+                            else
+                            {
+                                operation = 0xFF;
+                                break;
+                            }
+                           
+                        case CALIDATE:
+                            if (temp_dataType == RPC)
+                            {
+                                Array.Resize(ref validData, validDataIndex);
+                                
+                                byte[] CRCdata = new byte[validDataIndex + 4];
+                                Array.Copy(DNIPdata, DLE_locate + 2, CRCdata, 0, 4);
+                                Array.Copy(validData, validData.GetLowerBound(0), CRCdata, 4, validDataIndex);
+
+                                ushort CRC = 0;
+
+                                int skipped;
+
+                                // The CRC is read backwards from the end marker, skipping one
+                                // escaping DLE before each byte.
+                                skipped = EOF_locate - 1;
+                                if (DNIPdata[skipped] == DLE)
+                                    skipped--;
+                                CRC += (byte)DNIPdata[skipped];
+
+                                skipped--;
+                                if (DNIPdata[skipped] == DLE)
+                                    skipped--;
+                                CRC += (ushort)((int)DNIPdata[skipped] << 8);
+
+                                // Check crc
+                                if (CalculateCRC(CRCdata) == CRC)
+                                {
+                                    dataType = temp_dataType;
+                                    Array.Copy(validData, 0, DNIPdata, 0, validDataIndex);
+                                    Array.Resize(ref DNIPdata, validDataIndex);
+                                }
+                                else
+                                    dataType = 0;
+                            }
+                            else
+                            { //if  dataType == CMD  dataType == STA
+                                // CMD and STA frames are accepted without a CRC check, and
+                                // DNIPdata is left unchanged.
+                                dataType = temp_dataType;
+                            }
+                            break;
+                        default:
+                            dataType = 0;
+                            break;
+                    }
+                }
+            }
+
+            return dataType;
+        }
+
+        /// <summary>
+        /// CRC algorithm
+        /// </summary>
+        /// <param name="message">Message data for calculation.</param>
+        /// <returns>CRC</returns>
+        public ushort CalculateCRC(byte[] message)
+        {
+            ushort crc = 0;
+
+            for (int i = 0; i < message.Length; i++)
+                crc = UpdateCRC(message[i], crc);
+            return crc;
+        }
+
+        /// <summary>
+        /// Byte-wise CRC-16 update using swaps and shifts instead of a table, starting from 0.
+        /// </summary>
+        static ushort UpdateCRC(byte cData, ushort wCRC)
+        {
+            wCRC = (ushort)((wCRC >> 8) | (wCRC << 8));
+            wCRC ^= (ushort)cData;
+            wCRC ^= (ushort)((wCRC & 0xff) >> 4);
+            wCRC ^= (ushort)((wCRC << 8) << 4);
+            wCRC ^= (ushort)((wCRC & 0xff) << 4 << 1);
+
+            return wCRC;
+        }
+
+    }
+
+}
