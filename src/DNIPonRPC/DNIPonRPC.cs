@@ -15,6 +15,16 @@ namespace DNIPonRPC
         public const byte FF = 0x11;
         public const int FC = 0xFFFF;
 
+        /// <summary>
+        /// Results of extractValidDNIPMessage: the control byte of the frame found, 0 for none.
+        /// </summary>
+        public static class DNIPonRPC_PACKET_STATUS
+        {
+            public const byte PACKET_RPC = RPC;
+            public const byte PACKET_CMD = CMD;
+            public const byte PACKET_SW_VERSION = STA;
+        }
+
         public short MinDnipLength
         {
             get { return minDnipLength; }

@@ -124,7 +124,66 @@ namespace RPC
 			NetworkManagement = 0x8,
 			UserApplication = 0x9,
 
-			TestService = 0xFF
+			TestService = 0xFF,
+
+			GeneralCommand = DeviceIdentification,
+			ReadAlarms = AlarmData,
+			ReadLogs = LogData,
+			FileTransfer = File,
+			ReadWriteParameters = Data,
+			Test = TestService
+		}
+
+		public enum ReadAlarmsRequest
+		{
+			ReadAlarmHistory = 1,
+		}
+
+		public enum ReadLogsRequest
+		{
+			ReadLogItems = 2,
+			ReadLogData = 3,
+		}
+
+		public enum ReadWriteParametersRequest
+		{
+			ReadParameterValues = 4,
+			WriteParameterValues = 6,
+		}
+
+		public enum AuthorizationRequest
+		{
+			BasicEKCAuthorization = 1,
+			EndBasicEKCAuthorization = 2,
+		}
+
+		public enum FileTransferRequest
+		{
+			ReadDataFile = 1,
+			WriteDataFile = 3,
+			ReadDirectoryContent = 4,
+			DataRWFile = 5,
+			ACK = 6,
+		}
+
+		public enum TestServiceRequest
+		{
+			Test = 1,
+		}
+
+		public enum GeneralCommandRequest
+		{
+			ReadInterface = 1,
+			ReadStatusInfo = 2,
+			Wink = 3,
+			TimeSync = 5,
+			GetDeviceId = 6,
+			SetDeviceId = 7,
+		}
+
+		public enum LoginType
+		{
+			RemoteControllerAccess = 1,
 		}
 
 	}

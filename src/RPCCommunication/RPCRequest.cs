@@ -1,7 +1,6 @@
 using RPC;
 using System;
 using System.Collections.Generic;
-using System.Runtime.Remoting.Messaging;
 namespace RPCCommunication
 {
     /// <summary>
