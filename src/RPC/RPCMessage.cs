@@ -67,9 +67,7 @@ namespace RPC
                     if (!applicationPayload.SetPayload(ref in_payload)) { return false; }
                     break;
                 case ApplicationType.ReadLogDataRequest:
-                    // Unlike the response, this request uses RPCReadLogDataRequest, not
-                    // RPCLTReadLogDataRequest.
-                    applicationPayload = new RPCReadLogDataRequest();
+                    applicationPayload = new RPCLTReadLogDataRequest();
                     if (!applicationPayload.SetPayload(ref in_payload)) { return false; }
                     break;
                 case ApplicationType.ReadLogDataResponse:

@@ -1796,14 +1796,16 @@ namespace RPCCommunication
 
             //Build request received channel handler
             RPCMessage message = new RPCMessage();
-            message.SetPayload(ref rpcData);
+            // The frame is parsed only for its message id; the bytes sent are the caller's own.
+            byte[] parsed = rpcData;
+            message.SetPayload(ref parsed);
             RPCRequest request = new RPCRequest();
             request.sent = message;
 
             // Wait for response or timeout
             requests.Add(request);
 
-            this._communicator.Send(message.GetPayload());
+            this._communicator.Send(rpcData);
 
             WaitResponse(cancellationToken, request );
             requests.Remove(request);

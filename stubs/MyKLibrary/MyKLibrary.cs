@@ -2,8 +2,10 @@
 // library. It holds only the members ChannelInterface uses and does their work on a virtual CAN
 // bus inside this process: a domain write reaches every other connected manager with the target
 // node id.
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Threading.Tasks;
+using System.Threading;
 
 namespace MyKLibrary
 {
@@ -57,16 +59,28 @@ namespace MyKLibrary
         public event EventHandlerRequestCompleted OnRemoteRequestCompleted;
 
         /// <summary>
-        /// Writes of one manager are delivered one after another, in the order they were made.
+        /// Writes of one manager are delivered one after another, in the order they were made, by
+        /// the manager's own worker thread.
         /// </summary>
-        private Task lastWrite = Task.CompletedTask;
+        private readonly BlockingCollection<Action> writes = new BlockingCollection<Action>();
+
+        public TCANopenMng()
+        {
+            Thread worker = new Thread(() =>
+            {
+                foreach (Action write in writes.GetConsumingEnumerable())
+                    write();
+            });
+            worker.IsBackground = true;
+            worker.Start();
+        }
 
         public byte NodeID { get; set; }
 
         public int DelayBetweenMultipleReq { get; set; }
 
         /// <summary>
-        /// The stand-in keeps no worker of its own to stop.
+        /// The worker is kept, so the manager still delivers after its adapter connects again.
         /// </summary>
         public void Quit()
         {
@@ -82,17 +96,16 @@ namespace MyKLibrary
             lock (MyKClass_VCAN.Bus)
                 targets = MyKClass_VCAN.Bus.FindAll(m => m != this && m.NodeID == nodeId).ToArray();
 
-            lock (this)
-                lastWrite = lastWrite.ContinueWith(_ =>
+            writes.Add(() =>
+            {
+                foreach (TCANopenMng target in targets)
                 {
-                    foreach (TCANopenMng target in targets)
-                    {
-                        TCANrequest req = new TCANrequest(RequestTypes.InOpSdoUpRequest, (byte[])data.Clone());
-                        target.OnProcessRemoteRequest?.Invoke(req);
-                        if (req.ReturnCodeE == ReturnCodes.Ok)
-                            target.OnRemoteRequestCompleted?.Invoke(req);
-                    }
-                });
+                    TCANrequest req = new TCANrequest(RequestTypes.InOpSdoUpRequest, (byte[])data.Clone());
+                    target.OnProcessRemoteRequest?.Invoke(req);
+                    if (req.ReturnCodeE == ReturnCodes.Ok)
+                        target.OnRemoteRequestCompleted?.Invoke(req);
+                }
+            });
         }
 
         public enum RequestTypes
