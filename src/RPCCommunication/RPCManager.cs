@@ -1028,14 +1028,15 @@ namespace RPCCommunication
                                 response.data = readData.SelectMany(item => item).ToArray();
                                 sw.Stop();
                                 response.msec_elapsed = sw.ElapsedMilliseconds;
+                                interrupt = true;
                             }
                             if (response.fileSize > 0)
                                 progressValue.Report((double)fileRealSize * 100 / response.fileSize);
                             else
                                 progressValue.Report(100);
-                            // Once block 1 is accepted, the method leaves the request loop and
-                            // moves on to the acknowledge loop below, even when the file is
-                            // already complete.
+                            // Once block 1 is accepted, the method leaves the request loop. When
+                            // block 1 is already the last, the transfer ends here without an
+                            // acknowledgement; otherwise the acknowledge loop below takes over.
                             break;
                         }
                         else
@@ -1292,7 +1293,8 @@ namespace RPCCommunication
 
             UInt64 dataSent = 0;
             // retry counts consecutive failed attempts for the current block. While it is
-            // non-zero, the same message is resent unchanged.
+            // non-zero, the same message is resent unchanged, each time as a new request that
+            // waits for a reply of its own.
             byte retry = 0;
             Int32 dataSize = 0;
             while (!interrupt)
@@ -1309,7 +1311,6 @@ namespace RPCCommunication
                 if (retry == 0)
                 {
                     message = new RPCMessage();
-                    request = new RPCRequest();
                     message.messageHeader.SetHeaderFormatBit(RPCLTMessageHeader.HeaderFormatBit.DeviceIdIncluded, true);
                     lock (nextMessageIdLock)
                     {
@@ -1360,6 +1361,7 @@ namespace RPCCommunication
                     response.errorMsg = "Too many retries";
                     break;
                 }
+                request = new RPCRequest();
                 request.sent = message;
                 requests.Add(request);
                 rpc_data = message.GetPayload();
@@ -1455,8 +1457,9 @@ namespace RPCCommunication
             // While we didn't get the whole directory
             while (!interrupt && (errorCounter <= 5))
             {
-                // Each attempt restarts the listing from block 1.
+                // Each attempt restarts the listing from block 1, with a request of its own.
                 currentBlockNumber = 0;
+                message = new RPCMessage();
 
                 // Build RPC message
                 message.messageHeader.SetHeaderFormatBit(RPCLTMessageHeader.HeaderFormatBit.DeviceIdIncluded, true);
@@ -1532,6 +1535,8 @@ namespace RPCCommunication
                         }
                         else
                         {
+                            errorCounter++;
+                            this.Debug("Retry nr : " + errorCounter.ToString());
                             this.Debug("Wrong Data received packet  number: " + currentBlockNumber + " with byte size: " + dataLength);
                         }
                     }
@@ -1647,6 +1652,15 @@ namespace RPCCommunication
                         break;
                     }
                 }
+            }
+            // The listing is complete: it holds one file record after another.
+            byte[] listing = response.data;
+            while (listing != null && listing.Length > 0)
+            {
+                RPCFileRecords record = new RPCFileRecords();
+                if (!record.SetPayload(ref listing))
+                    break;
+                response.files.Add(record);
             }
             return response;
         }
