@@ -42,9 +42,10 @@ namespace DNIPonRPC
             int index = 0;
             byte[] crcByteArray = new byte[2];
 
-            // Worst case every payload byte is doubled, plus 10 for markers, header, escaped
-            // length and escaped CRC; the spare room is trimmed at the end.
-            byte[] buffer = new byte[RPCdata.Length * 2 + 10];
+            // Worst case every payload byte is doubled, plus 14: 4 for the markers, 2 for the
+            // header, 4 for an escaped length and 4 for an escaped CRC; the spare room is trimmed
+            // at the end.
+            byte[] buffer = new byte[RPCdata.Length * 2 + 14];
 
             buffer[index++] = DLE; // DLE
             buffer[index++] = SOF; // SOF
@@ -79,9 +80,10 @@ namespace DNIPonRPC
             // The CRC covers control, frame number, both length bytes and the unescaped payload,
             // never the markers or the doubled DLEs.
             byte[] crardata = new byte[RPCdata.Length + 4];
-            // Offset 2 skips DLE and SOF; the four header bytes are read from buffer, so this
-            // holds only while no length byte needed escaping before them.
-            Array.Copy(buffer, 2, crardata, 0, 4);
+            crardata[0] = RPC;
+            crardata[1] = FF;
+            crardata[2] = (byte)(RPCdata.Length >> 8);
+            crardata[3] = (byte)RPCdata.Length;
             Array.Copy(RPCdata, RPCdata.GetLowerBound(0), crardata, 4, RPCdata.Length);
 
             ushort calculatedCrc = CalculateCRC(crardata);
@@ -147,10 +149,10 @@ namespace DNIPonRPC
                                     operation = DATA;
 
                                     temp_dataType = DNIPdata[i + 2];
-                                    // Jumps to the last length byte; the loop increment then puts
-                                    // i on the first payload byte. The length bytes are taken raw,
-                                    // with no DLE unescaping.
-                                    i = i + 5; // data start after 6 bytes of preamble
+                                    // Jumps to the frame number; the loop increment then puts i on
+                                    // the first length byte. The two length bytes are collected
+                                    // with the payload, DLE unescaped, ahead of it in validData.
+                                    i = i + 3; // length starts after 4 bytes of preamble
                                     break;
                                 }
                                 else
@@ -194,11 +196,11 @@ namespace DNIPonRPC
                                 break;
                             }
                         case END:
-                            // Length is big-endian at offsets 4 and 5 from the start marker; e.g.
-                            // 0x00 0x05 means five payload bytes.
-                            if ((DNIPdata[DLE_locate + 5] + ((int)DNIPdata[DLE_locate + 4] << 8)) == validDataIndex)
+                            // Length is big-endian in the first two collected bytes; e.g. 0x00
+                            // 0x05 means five payload bytes after them.
+                            if ((validData[1] + ((int)validData[0] << 8)) == validDataIndex - 2)
                             {
-                                if ((temp_dataType == RPC) && (validDataIndex < minRpcLength))
+                                if ((temp_dataType == RPC) && (validDataIndex - 2 < minRpcLength))
                                 {
                                     // Invalid RPC message
                                     operation = 0xFF;
@@ -222,9 +224,10 @@ namespace DNIPonRPC
                             {
                                 Array.Resize(ref validData, validDataIndex);
                                 
-                                byte[] CRCdata = new byte[validDataIndex + 4];
-                                Array.Copy(DNIPdata, DLE_locate + 2, CRCdata, 0, 4);
-                                Array.Copy(validData, validData.GetLowerBound(0), CRCdata, 4, validDataIndex);
+                                // Control and frame number, then the length and the payload.
+                                byte[] CRCdata = new byte[validDataIndex + 2];
+                                Array.Copy(DNIPdata, DLE_locate + 2, CRCdata, 0, 2);
+                                Array.Copy(validData, validData.GetLowerBound(0), CRCdata, 2, validDataIndex);
 
                                 ushort CRC = 0;
 
@@ -246,8 +249,8 @@ namespace DNIPonRPC
                                 if (CalculateCRC(CRCdata) == CRC)
                                 {
                                     dataType = temp_dataType;
-                                    Array.Copy(validData, 0, DNIPdata, 0, validDataIndex);
-                                    Array.Resize(ref DNIPdata, validDataIndex);
+                                    Array.Copy(validData, 2, DNIPdata, 0, validDataIndex - 2);
+                                    Array.Resize(ref DNIPdata, validDataIndex - 2);
                                 }
                                 else
                                     dataType = 0;

@@ -213,6 +213,7 @@ namespace RPCCommunication
                 foreach (SerialPortInterface serial in _serialPorts)
                 {
                     serial.Close();
+                    serial.DataReceived -= new SerialPortBLE.dataReceived(_dataReceivedSerial);
                 }
 
                 foreach (TCANopenMng cANOpenMng in _CANOpenMngs)
