@@ -805,7 +805,7 @@ namespace RPCCommunication
 
             ((RPCBasicEKCAuthorizationRequest)message.applicationPayload).authorizationType.SetValue((Byte)RPCLTMessageHeader.LoginType.RemoteControllerAccess);
             ((RPCBasicEKCAuthorizationRequest)message.applicationPayload).passcode.SetValue(passcode);
-            ((RPCBasicEKCAuthorizationRequest)message.applicationPayload).indentification = new RPCByteArray((Int16)(identification.Length + 1));
+            ((RPCBasicEKCAuthorizationRequest)message.applicationPayload).indentification = new RPCByteArray((Int16)(Encoding.UTF8.GetByteCount(identification) + 1));
             ((RPCBasicEKCAuthorizationRequest)message.applicationPayload).indentification.SetValue((byte[])Encoding.UTF8.GetBytes(identification));
 
             request = new RPCRequest();
@@ -1459,6 +1459,7 @@ namespace RPCCommunication
             {
                 // Each attempt restarts the listing from block 1, with a request of its own.
                 currentBlockNumber = 0;
+                readData.Clear();
                 message = new RPCMessage();
 
                 // Build RPC message
@@ -1631,7 +1632,7 @@ namespace RPCCommunication
                                 this.Debug("Retry nr : " + errorCounter.ToString());
                                 this.Debug("Wrong Data received packet  number: " + currentBlockNumber + " with byte size: " + dataLength);
                                 // A wrong block ends this round. The outer loop then requests the
-                                // listing again and discards nothing already in readData.
+                                // listing again from block 1 and discards what readData held.
                                 break;
                             }
                         }

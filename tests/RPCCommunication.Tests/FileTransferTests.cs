@@ -159,13 +159,18 @@ namespace RPCCommunication.Tests
             using var node = new ControllerNode();
             byte[] listing = Listing();
             Assert.InRange(listing.Length, 509, 1016);
-            bool wrongOnce = true;
+            bool wrongOnce = true, repeatOnce = true;
             node.Answer = request =>
             {
                 if (Kind(request) == (byte)RPCLTMessageHeader.FileTransferRequest.ReadDirectoryContent && wrongOnce)
                 {
                     wrongOnce = false;
                     return Block(request, listing, 2);
+                }
+                if (Kind(request) == (byte)RPCLTMessageHeader.FileTransferRequest.ACK && repeatOnce)
+                {
+                    repeatOnce = false;
+                    return Block(request, listing, 1);
                 }
                 return Serve(request, listing);
             };
@@ -184,7 +189,7 @@ namespace RPCCommunication.Tests
                 Assert.Equal(Enumerable.Repeat((byte)i, 32), file.properties.hashValue.GetValue());
             }
             List<RPCMessage> listings = node.Requests.Where(r => Kind(r) == (byte)RPCLTMessageHeader.FileTransferRequest.ReadDirectoryContent).ToList();
-            Assert.Equal(2, listings.Count);
+            Assert.Equal(3, listings.Count);
             Assert.All(listings, r => Assert.Equal(RPCLTMessageHeader.MessageCategory.Request, r.messageHeader.GetMessageCategory()));
 
             node.Answer = request => Block(request, listing, 2);

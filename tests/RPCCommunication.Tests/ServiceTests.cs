@@ -246,11 +246,13 @@ namespace RPCCommunication.Tests
                 return ControllerNode.Reply(request, body);
             };
 
-            BasicEKCAuthorizationResponse result = node.Manager.BasicEKCAuthentication(Device, Source, 123456, "tool", None);
+            BasicEKCAuthorizationResponse result = node.Manager.BasicEKCAuthentication(Device, Source, 123456, "Kälte-Büro 3", None);
 
             var sent = Body<RPCBasicEKCAuthorizationRequest>(node.Requests.Single());
             Assert.Equal((byte)RPCLTMessageHeader.LoginType.RemoteControllerAccess, sent.authorizationType.GetValue());
             Assert.Equal(123456u, sent.passcode.GetValue());
+            byte[] identification = Encoding.UTF8.GetBytes("Kälte-Büro 3").Append((byte)0).ToArray();
+            Assert.Equal(identification, node.Received.Single().TakeLast(identification.Length));
             Assert.Equal(3u, result.level);
             Assert.Equal(0x5566u, result.session);
             Assert.Equal(-1, result.generalErrorId);
