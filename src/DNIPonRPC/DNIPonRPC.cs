@@ -33,6 +33,11 @@ namespace DNIPonRPC
 
         private short minDnipLength = 11;
 
+        /// <summary>
+        /// Index just past the end marker of the frame that extractValidDNIPMessage last found.
+        /// </summary>
+        public int FrameEnd { get; private set; }
+
         const short  minRpcLength = 6;
         /// <summary>
         /// Worked size: a 3-byte payload with no DLE bytes gives 2 + 4 + 3 + 2 + 2 = 13 bytes.
@@ -184,6 +189,7 @@ namespace DNIPonRPC
                                     break;
                                 }
                                 EOF_locate = i;
+                                FrameEnd = i + 2;
                                 operation = END;
                                //i skip EOF
                                 i--;

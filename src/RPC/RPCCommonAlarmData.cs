@@ -145,10 +145,9 @@ namespace RPC
                 // An unknown type gives null, and then no value bytes are consumed, so any value
                 // bytes present stay in the buffer for the next field.
                 value = RPCDataTypeFactory.GetByDataType(type);
-                if (value != null)
+                if (value != null && false == value.SetPayload(ref in_payload))
                 {
-                    // The value's parse result is ignored, so a short value still reports success.
-                    value.SetPayload(ref in_payload);
+                    return false;
                 }
 
                 return true;

@@ -218,12 +218,12 @@ namespace RPC
         /// <param name="value"></param>
         public void SetValue(Int32 value) 
         {
-            // The same four big-endian bytes of the Int32 are written into both halves of the
-            // eight-byte payload.
-            payload[0] = (byte)(value >> 24 & 0xFF);
-            payload[1] = (byte)(value >> 16 & 0xFF);
-            payload[2] = (byte)(value >> 8 & 0xFF);
-            payload[3] = (byte)(value & 0xFF);
+            // The Int32 is widened to 64 bits as RPCInt64 does, so the high half holds its sign
+            // and the low half its four big-endian bytes.
+            payload[0] = (byte)((long)value >> 56 & 0xFF);
+            payload[1] = (byte)((long)value >> 48 & 0xFF);
+            payload[2] = (byte)((long)value >> 40 & 0xFF);
+            payload[3] = (byte)((long)value >> 32 & 0xFF);
         
             payload[4] = (byte)(value >> 24 & 0xFF);
             payload[5] = (byte)(value >> 16 & 0xFF);
@@ -233,9 +233,8 @@ namespace RPC
 
         public UInt64 GetValue()
         {
-            // The two four-byte halves are added together rather than shifted into high and low
-            // words, and the sum is computed in int before the cast.
-            return (UInt64)((payload[0] << 24) + (payload[1] << 16) + (payload[2] << 8) + payload[3] + (payload[4] << 24) + (payload[5] << 16) + (payload[6] << 8) + payload[7]);
+            // Each byte is widened to UInt64 before shifting, so the first four make the high word.
+            return ((UInt64)payload[0] << 56) + ((UInt64)payload[1] << 48) + ((UInt64)payload[2] << 40) + ((UInt64)payload[3] << 32) + ((UInt64)payload[4] << 24) + ((UInt64)payload[5] << 16) + ((UInt64)payload[6] << 8) + payload[7];
         }
 
         public override string GetStringValue()
@@ -307,10 +306,8 @@ namespace RPC
         //UTF8-String will not contain any zero octets (U+0000) even if the length field indicates that the string has larger length than the actual used string content is.
         public override bool SetPayload(ref byte[] in_payload)
         {
-            UInt16 i;
+            int i;
             bool retVal = true;
-            // i is a UInt16, so if a buffer has 65536 or more bytes and none of them is zero, the
-            // counter wraps and this loop never ends.
             for (i = 0; i < in_payload.Count(); ++i)
             {
                 if (in_payload[i] == 0)
@@ -328,7 +325,8 @@ namespace RPC
                 in_payload = in_payload.Skip(payload.Count()).ToArray();
             }
             else
-                retVal = true;
+                // With no terminator the string is incomplete; nothing is consumed.
+                retVal = false;
             
             return retVal;
         }

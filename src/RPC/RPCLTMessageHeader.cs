@@ -39,9 +39,8 @@ namespace RPC
 		public void SetMessageCategory(MessageCategory messageCategory)
 		{
 			// The category sits in the top three bits of the header byte, e.g. Response (1)
-			// shifted left by 5 gives 0x20. This only ORs bits in, so a category set earlier is
-			// not cleared by setting another.
-			header.payload[0] |= (byte)((int)messageCategory << 5);
+			// shifted left by 5 gives 0x20. A category set earlier is cleared first.
+			header.payload[0] = (byte)((header.payload[0] & 0x1F) | ((int)messageCategory << 5));
 		}
 
 		public override bool SetPayload(ref byte[] in_payload)

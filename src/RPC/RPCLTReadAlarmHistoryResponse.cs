@@ -62,12 +62,12 @@ namespace RPC
 
 
                 short data_type = dataType.GetValue();
-                // An unknown data type yields null. The value bytes are then not consumed and the
-                // method still returns true, and the result of value.SetPayload is not checked.
+                // An unknown data type yields null, and the width of its value bytes is then
+                // unknown, so the property fails as a value cut short does.
                 value = RPCDataTypeFactory.GetByDataType(data_type);
-                if(value != null)
+                if(value == null || value.SetPayload(ref in_payload) == false)
                 {
-                    value.SetPayload(ref in_payload);
+                    return false;
                 }
 
                 return true;

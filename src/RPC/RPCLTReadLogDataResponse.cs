@@ -124,9 +124,8 @@ namespace RPC
                 }
 
                 /// <summary>
-                /// Always returns true once the timestamp is read: an unknown data type leaves
-                /// value null and consumes no value bytes, and the value's own result is not
-                /// checked.
+                /// Returns true once the timestamp and the value are read: an unknown data type
+                /// leaves value null and consumes no value bytes, and a value cut short fails.
                 /// </summary>
                 public override bool SetPayload(ref byte[] in_payload)
                 {
@@ -136,8 +135,8 @@ namespace RPC
                     // type.
                     value = RPCDataTypeFactory.GetByDataType(dataType);
 
-                    if (value != null)
-                        value.SetPayload(ref in_payload);
+                    if (value != null && !value.SetPayload(ref in_payload))
+                        return false;
 
                     return true;
                 }

@@ -44,6 +44,7 @@ namespace RPC
         {
             // Taken before the header read, while in_payload still holds the whole message.
             Length = in_payload.Length;
+            applicationPayload = null;
             if (!messageHeader.SetPayload(ref in_payload)) { return false; }
 
             // Types without a case here, such as the request kinds ReadInterface, ReadStatus, Wink

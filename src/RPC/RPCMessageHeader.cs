@@ -42,8 +42,8 @@ namespace RPC
 
 		public void SetMessageCategory(MessageCategory messageCategory)
 		{
-			// Category occupies bits 5 to 7; ORing means a previously set category is not cleared.
-			header.payload[0] |= (byte)((int)messageCategory << 5);
+			// Category occupies bits 5 to 7; a previously set category is cleared first.
+			header.payload[0] = (byte)((header.payload[0] & 0x1F) | ((int)messageCategory << 5));
 		}
 
 		public override bool SetPayload(ref byte[] in_payload)

@@ -49,7 +49,7 @@ namespace RPC
             if (serviceMethod.GetValue() == 0)
             {
                 dataPart = new RPCDataPartMethod0(dataType.GetValue());
-                ((RPCDataPartMethod0)dataPart).SetPayload(ref in_payload);
+                if (!((RPCDataPartMethod0)dataPart).SetPayload(ref in_payload)) return false;
             }
             else
             {
@@ -155,11 +155,11 @@ namespace RPC
                 {
                     if (!timestamp.SetPayload(ref in_payload)) return false;
                     // A data type unknown to the factory yields no value and no bytes are consumed
-                    // for it, yet the sample still counts as decoded.
+                    // for it, yet the sample still counts as decoded. A value cut short fails it.
                     value = RPCDataTypeFactory.GetByDataType(dataType);
                     if (value != null)
                     {
-                        value.SetPayload(ref in_payload);
+                        if (!value.SetPayload(ref in_payload)) return false;
                     }
 
                     return true;

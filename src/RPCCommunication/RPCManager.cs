@@ -75,7 +75,7 @@ namespace RPCCommunication
         }
 
         /// <summary>
-        /// Blocks until the request's locker is pulsed, the token is cancelled, or
+        /// Blocks until a reply is stored for the request, the token is cancelled, or
         /// waitResponseTimeoutMs has passed. It waits in 100 ms slices so cancellation is noticed
         /// within about one slice. With the 2000 ms default there are at most 20 slices.
         /// </summary>
@@ -87,9 +87,10 @@ namespace RPCCommunication
                 bool wtime = false;
                 lock (request.locker)
                 {
-                    // Wait releases the lock while sleeping, which lets the receive thread take it
-                    // and call Pulse. It returns true only when it was pulsed.
-                    wtime = System.Threading.Monitor.Wait(request.locker, TimeSpan.FromMilliseconds(100));
+                    // A reply stored before this point, whose pulse found no waiter, ends the wait
+                    // at once. Wait releases the lock while sleeping, which lets the receive thread
+                    // take it and call Pulse. It returns true only when it was pulsed.
+                    wtime = request.receive.Count > 0 || System.Threading.Monitor.Wait(request.locker, TimeSpan.FromMilliseconds(100));
                 }
                 if ( wtime )
                     break;
@@ -178,9 +179,9 @@ namespace RPCCommunication
                     // that id from the caller's sourceId. Two concurrent calls with the same
                     // sourceId will therefore both receive the same response.
                     byte msdId = response.messageHeader.msdId.GetValue();
-                    // Every matching request gets the response, not only the first. This list may
-                    // change under the loop because other threads add and remove requests
-                    // concurrently.
+                    // Every matching request gets the response, not only the first. Other threads
+                    // add and remove requests under the same lock, so the list holds still here.
+                    lock (requests)
                     for (count = 0; count < requests.Count; count++)
                     {
                         if (requests[count] != null)
@@ -188,11 +189,11 @@ namespace RPCCommunication
                             RPCRequest currentRequest = requests[count];
                             if (currentRequest.sent.messageHeader.msdId.GetValue() == msdId)
                             {
-                                // The response is stored before the pulse, so a waiter that wakes
-                                // always finds it in receive.
-                                currentRequest.receive.Add(response);
+                                // The response is stored under the locker before the pulse, so a
+                                // waiter that wakes or has yet to wait always finds it in receive.
                                 lock (currentRequest.locker)
                                 {
+                                    currentRequest.receive.Add(response);
                                     // Pulse must be called while holding the same locker that
                                     // WaitResponse waits on; otherwise Monitor throws.
                                     Monitor.Pulse(currentRequest.locker);
@@ -250,7 +251,7 @@ namespace RPCCommunication
             request.sent = message;
 
             // The request must be registered before Send so that a fast reply can be routed.
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -263,7 +264,7 @@ namespace RPCCommunication
             WaitResponse(cancellationToken, request );
             // The request is removed even after a timeout. A reply that arrives later finds no
             // match and is discarded.
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
 
             //Assume single response for now
@@ -290,7 +291,7 @@ namespace RPCCommunication
                         retVal.text = response.alarmText.GetStringValue();
 
                         // nr_properties is the count reported by the device. The list below can be
-                        // shorter, because properties whose value did not parse are skipped.
+                        // shorter, because parsing stops at a property whose value did not parse.
                         retVal.nr_properties = response.numberOfPropreties.GetValue();
                         for (ushort i = 0; i < response.properties.Count; i++)
                         {
@@ -353,7 +354,7 @@ namespace RPCCommunication
             RPCRequest request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -364,7 +365,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
 
             //Assume single response for now
@@ -457,7 +458,7 @@ namespace RPCCommunication
 
                 RPCRequest request = new RPCRequest();
                 request.sent = message;
-                requests.Add(request);
+                lock (requests) requests.Add(request);
 
                 byte[] rpc_data = message.GetPayload();
 
@@ -471,7 +472,7 @@ namespace RPCCommunication
                 // Yields the thread once so that a channel callback still running can finish
                 // before the request is unregistered.
                 Thread.Sleep(0); //Wait any delayed channel callback
-                requests.Remove(request);
+                lock (requests) requests.Remove(request);
 
                 if (request.receive.Count() > 0)
                 {
@@ -598,7 +599,7 @@ namespace RPCCommunication
             }
             RPCRequest request = new RPCRequest();
             request.sent = message;
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -609,7 +610,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -710,7 +711,8 @@ namespace RPCCommunication
                 parameterValue.value = RPCDataTypeFactory.GetByDataType(pars[i].dataType);
 
                 // The Convert and Parse calls throw on text that is not numeric or does not fit
-                // the target type. Real32 values are parsed with the current culture.
+                // the target type, and a data type with no case below throws before anything is
+                // sent. Real32 values are parsed with the current culture.
                 if (parameterValue.value is RPCInt32)
                     ((RPCInt32)parameterValue.value).SetValue(Convert.ToInt32(pars[i].value));
                 else if (parameterValue.value is RPCUInt32)
@@ -726,13 +728,13 @@ namespace RPCCommunication
                 else if (parameterValue.value is RPCReal32)
                     ((RPCReal32)parameterValue.value).SetValue(Single.Parse(pars[i].value));
                 else
-                    return retVal;
+                    throw new NotSupportedException("Parameter " + pars[i].id + " has data type " + pars[i].dataType + ", which cannot be written");
 
                 ((RPCWriteParameterValuesRequest)message.applicationPayload).parameterUpdateRecordList.Add(parameterValue);
             }
             RPCRequest request = new RPCRequest();
             request.sent = message;
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -743,7 +745,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -811,7 +813,7 @@ namespace RPCCommunication
             request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -822,7 +824,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -877,7 +879,7 @@ namespace RPCCommunication
             request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -888,7 +890,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -987,7 +989,7 @@ namespace RPCCommunication
 
                 request = new RPCRequest();
                 request.sent = message;
-                requests.Add(request);
+                lock (requests) requests.Add(request);
                 byte[] rpc_data = message.GetPayload();
                 last_req = rpc_data;
                 sw = Stopwatch.StartNew();
@@ -997,7 +999,7 @@ namespace RPCCommunication
                 WaitResponse(cancellationToken, request);
                 response.errorMsg = "";
                 response.msec_elapsed = sw.ElapsedMilliseconds;
-                requests.Remove(request);
+                lock (requests) requests.Remove(request);
                 //Assume single response for now
                 if (request.receive.Count() > 0)
                 {
@@ -1120,13 +1122,13 @@ namespace RPCCommunication
                 ((RPCAckRWFile)message.applicationPayload).blockNumber.SetValue(currentBlockNumber);
                 request = new RPCRequest();
                 request.sent = message;
-                requests.Add(request);
+                lock (requests) requests.Add(request);
                 byte[] rpc_data = message.GetPayload();
                 last_req = rpc_data;
                 this._communicator.Send(rpc_data);
                 this.Debug("sent ACK with BN : " + BitConverter.ToString(message.applicationPayload.GetPayload(), 0, 4) + "- MsgId: " + message.messageHeader.msdId.GetValue());
                 WaitResponse(cancellationToken, request);
-                requests.Remove(request);
+                lock (requests) requests.Remove(request);
 
 
                 //Assume single response for now
@@ -1235,7 +1237,7 @@ namespace RPCCommunication
             var request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -1249,7 +1251,7 @@ namespace RPCCommunication
 
             var response = new WriteFileResponse();
 
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
             //Assume single response for now
             if (request.receive.Count() > 0)
             {
@@ -1363,7 +1365,7 @@ namespace RPCCommunication
                 }
                 request = new RPCRequest();
                 request.sent = message;
-                requests.Add(request);
+                lock (requests) requests.Add(request);
                 rpc_data = message.GetPayload();
                 last_req = rpc_data;
                 this._communicator.Send(rpc_data);
@@ -1372,7 +1374,7 @@ namespace RPCCommunication
                 this.Debug("Data sent - BlockNr: " + nextBlock + "- Size: " + dataSize + "- MsgId: " + message.messageHeader.msdId.GetValue());
 
                 WaitResponse(cancellationToken, request);
-                requests.Remove(request);
+                lock (requests) requests.Remove(request);
                 //Assume single response for now
                 if (!interrupt && request.receive.Count() > 0)
                 {
@@ -1491,7 +1493,7 @@ namespace RPCCommunication
                 request.sent = message;
 
                 // Wait for response or timeout
-                requests.Add(request);
+                lock (requests) requests.Add(request);
                 byte[] rpc_data = message.GetPayload();
                 last_req = rpc_data;
                 var sw = Stopwatch.StartNew();
@@ -1504,7 +1506,7 @@ namespace RPCCommunication
                 // total time when the last block arrives in the acknowledgement loop.
                 sw.Stop();
                 response.msec_elapsed = sw.ElapsedMilliseconds;
-                requests.Remove(request);
+                lock (requests) requests.Remove(request);
 
                 //Assume single response for now
                 if (request.receive.Count() > 0)
@@ -1578,7 +1580,7 @@ namespace RPCCommunication
                     request.sent = message;
 
                     // Wait for response or timeout
-                    requests.Add(request);
+                    lock (requests) requests.Add(request);
                     rpc_data = message.GetPayload();
                     last_req = rpc_data;
                     this._communicator.Send(rpc_data);
@@ -1588,11 +1590,11 @@ namespace RPCCommunication
                     if ((currentBlockNumber & 0x80000000) > 0)
                     {
                         interrupt = true;
-                        requests.Remove(request);
+                        lock (requests) requests.Remove(request);
                         break;
                     }
                     WaitResponse(cancellationToken, request);
-                    requests.Remove(request);
+                    lock (requests) requests.Remove(request);
 
                     //Assume single response for now
                     if (!interrupt && request.receive.Count() > 0)
@@ -1698,7 +1700,7 @@ namespace RPCCommunication
             request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -1709,7 +1711,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -1763,7 +1765,7 @@ namespace RPCCommunication
             request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -1774,7 +1776,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -1818,12 +1820,12 @@ namespace RPCCommunication
             request.sent = message;
 
             // Wait for response or timeout
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             this._communicator.Send(rpcData);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
 
             for (int i = 0; i < request.receive.Count(); i++)
@@ -1863,7 +1865,7 @@ namespace RPCCommunication
             request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -1874,7 +1876,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -1938,7 +1940,7 @@ namespace RPCCommunication
             request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -1949,7 +1951,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -2004,7 +2006,7 @@ namespace RPCCommunication
             request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -2015,7 +2017,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -2071,7 +2073,7 @@ namespace RPCCommunication
             request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -2082,7 +2084,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request );
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -2140,7 +2142,7 @@ namespace RPCCommunication
             request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -2151,7 +2153,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request);
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)
@@ -2202,7 +2204,7 @@ namespace RPCCommunication
             request = new RPCRequest();
             request.sent = message;
 
-            requests.Add(request);
+            lock (requests) requests.Add(request);
 
             byte[] rpc_data = message.GetPayload();
 
@@ -2213,7 +2215,7 @@ namespace RPCCommunication
             this._communicator.Send(rpc_data);
 
             WaitResponse(cancellationToken, request);
-            requests.Remove(request);
+            lock (requests) requests.Remove(request);
 
             //Assume single response for now
             if (request.receive.Count() > 0)

@@ -136,7 +136,9 @@ namespace SerialPortBLE
                 serialPort.StopBits = this.stopBits;
                 serialPort.ReadBufferSize = readBufferSize;
 
-                // If the data receiving event triggers, the serial port stream will be decoded once
+                // If the data receiving event triggers, the serial port stream will be decoded once.
+                // Handlers left from an earlier Open are removed first, so each is attached once.
+                serialPort.DataReceived -= new SerialDataReceivedEventHandler(_serialPort_DataReceived);
                 serialPort.DataReceived += new SerialDataReceivedEventHandler(_serialPort_DataReceived);
 
                 // If the received byte reaches this threshold, an event is triggered
@@ -144,6 +146,7 @@ namespace SerialPortBLE
                 serialPort.ReceivedBytesThreshold = 1;
 
                 // If an error is received, an event is triggered
+                serialPort.ErrorReceived -= new SerialErrorReceivedEventHandler(_serialPort_handleError);
                 serialPort.ErrorReceived += new SerialErrorReceivedEventHandler(_serialPort_handleError);
 
                 // Write buffer size is tied to the read buffer size, so changing ReadBufferSize
@@ -184,8 +187,9 @@ namespace SerialPortBLE
         public void Close()
         {
             // The buffer is cleared before the port closes, so bytes still pending in a partial
-            // frame are lost.
-            this.ListByteArray.Clear();
+            // frame are lost. The lock keeps the clear out of a receive in progress.
+            lock (SerialDataEventLock)
+                this.ListByteArray.Clear();
 
             Debug("Closing Serial Port");
 
@@ -282,9 +286,9 @@ namespace SerialPortBLE
 
             if (t_message == DNIPonRPC.DNIPonRPC.DNIPonRPC_PACKET_STATUS.PACKET_RPC)
             {
-                // After a frame is dispatched, any bytes buffered or still in the driver buffer
-                // are discarded, so a second frame arriving in the same burst is lost.
-                ListByteArray.Clear();
+                // After a frame is dispatched, the bytes that follow it stay buffered and are
+                // decoded in turn, so a second frame arriving in the same burst is kept.
+                byte[] rest = KeepBytesAfterFrame();
 
                 Debug("----> RPC detected : " + BitConverter.ToString(tempData, 0, tempData.Length));
 
@@ -292,18 +296,20 @@ namespace SerialPortBLE
 
                 DataReceived?.Invoke(this, e);
 
-                serialPort.DiscardInBuffer();
+                if (rest.Length > 0)
+                    decodeSerialStream(new byte[0]);
             }
             else if ((t_message == DNIPonRPC.DNIPonRPC.DNIPonRPC_PACKET_STATUS.PACKET_CMD)
                         || (t_message == DNIPonRPC.DNIPonRPC.DNIPonRPC_PACKET_STATUS.PACKET_SW_VERSION))
             {
                 // Command and software-version frames are consumed and discarded without raising
-                // an event.
-                ListByteArray.Clear();
-
-                serialPort.DiscardInBuffer();
+                // an event; the bytes after them are kept as after an RPC frame.
+                byte[] rest = KeepBytesAfterFrame();
 
                 Debug("!!! DNIP CMD/STATUS detected and dropped");
+
+                if (rest.Length > 0)
+                    decodeSerialStream(new byte[0]);
             }
             // Assume that the very big byte is a problem
             else if (tempData.Length > readBufferSize)
@@ -312,6 +318,17 @@ namespace SerialPortBLE
                 ListByteArray.Clear();
                 serialPort.DiscardInBuffer();
             }
+        }
+
+        /// <summary>
+        /// Drops the buffered bytes up to the end of the frame just found and keeps those after it.
+        /// </summary>
+        private byte[] KeepBytesAfterFrame()
+        {
+            byte[] rest = ListByteArray.SelectMany(a => a).Skip(dnipValidator.FrameEnd).ToArray();
+            ListByteArray.Clear();
+            ListByteArray.Add(rest);
+            return rest;
         }
 
     }

@@ -1,3 +1,4 @@
+using System.Linq;
 using RPC;
 using Xunit;
 
@@ -54,6 +55,55 @@ namespace RPCCommunication.Tests
             Assert.Equal("Float", RPCDataTypeFactory.GetDataTypeNameById(7));
             Assert.IsType<RPCString64>(RPCDataTypeFactory.GetByDataTypeName("String"));
             Assert.Null(RPCDataTypeFactory.GetByDataTypeName("UInt8"));
+
+            var wide = new RPCUInt64();
+            wide.SetValue(5);
+            Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 0, 5 }, wide.GetPayload());
+            byte[] eight = { 0, 0, 0, 1, 0x80, 0, 0, 2 };
+            Assert.True(wide.SetPayload(ref eight));
+            Assert.Equal(0x180000002UL, wide.GetValue());
+        }
+
+        private static byte[] CutShort(RPCBasic body)
+        {
+            byte[] bytes = body.GetPayload();
+            return bytes.Take(bytes.Length - 2).ToArray();
+        }
+
+        [Fact]
+        public void BodiesCutShortFailToParse()
+        {
+            byte[] unterminated = { 0x61, 0x62, 0x63 };
+            Assert.False(new RPCUtf8().SetPayload(ref unterminated));
+            Assert.Equal(3, unterminated.Length);
+
+            var property = new RPCLTReadAlarmHistoryResponse.RPCLTAlarmProperty();
+            property.dataType.SetValue(5);
+            property.value = new RPCInt32();
+            byte[] input = CutShort(property);
+            Assert.False(new RPCLTReadAlarmHistoryResponse.RPCLTAlarmProperty().SetPayload(ref input));
+            property.dataType.SetValue(13);
+            input = property.GetPayload();
+            Assert.False(new RPCLTReadAlarmHistoryResponse.RPCLTAlarmProperty().SetPayload(ref input));
+
+            var part = new RPCLTReadLogDataResponse.RPCDataPartMethod0();
+            part.dataType.SetValue(5);
+            part.numberOfPoints.SetValue(2);
+            part.valueEntries.Add(new RPCLTReadLogDataResponse.RPCDataPartMethod0.RPCHistoryPoint(5));
+            part.valueEntries.Add(new RPCLTReadLogDataResponse.RPCDataPartMethod0.RPCHistoryPoint(5));
+            input = CutShort(part);
+            var parsed = new RPCLTReadLogDataResponse();
+            Assert.False(parsed.SetPayload(ref input));
+            Assert.Single(((RPCLTReadLogDataResponse.RPCDataPartMethod0)parsed.valueEntries).valueEntries);
+
+            var data = new RPCReadLogDataResponse();
+            data.dataType.SetValue(5);
+            var samples = new RPCReadLogDataResponse.RPCDataPartMethod0(5);
+            samples.numberOfFields.SetValue(1);
+            samples.valueEntries.Add(new RPCReadLogDataResponse.RPCDataPartMethod0.RPCHistoryPoint(5));
+            data.dataPart = samples;
+            input = CutShort(data);
+            Assert.False(new RPCReadLogDataResponse().SetPayload(ref input));
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using SerialPortBLE;
 using Xunit;
@@ -49,7 +50,7 @@ namespace RPCCommunication.Tests
         private static readonly DNIPonRPC.DNIPonRPC Dnip = new DNIPonRPC.DNIPonRPC();
 
         [Fact]
-        public void SerialPortRaisesTheFramedPayloadAlsoWhenItArrivesInTwoReads()
+        public void SerialPortRaisesEachFramedPayloadAlsoWhenSplitOrJoinedToTheNext()
         {
             using var pty = new PtyPair();
             var port = new SerialPortInterface { PortName = pty.Near };
@@ -66,6 +67,17 @@ namespace RPCCommunication.Tests
 
                 Assert.True(received.TryTake(out byte[] data, 3000));
                 Assert.Equal(payload, data);
+
+                byte[] next = { 0x24, 0x08, 0x00, 0x01, 0xFF, 0x01, 0x42 };
+                byte[] both = frame.Concat(Dnip.AddDNIPtoRPC(next)).Concat(frame.Take(5)).ToArray();
+                pty.Write(both, 0, both.Length);
+                Thread.Sleep(200);
+                pty.Write(frame, 5, frame.Length - 5);
+                foreach (byte[] expected in new[] { payload, next, payload })
+                {
+                    Assert.True(received.TryTake(out data, 3000));
+                    Assert.Equal(expected, data);
+                }
             }
             finally
             {

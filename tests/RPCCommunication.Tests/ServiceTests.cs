@@ -231,6 +231,10 @@ namespace RPCCommunication.Tests
                 Assert.Equal((200 + i) % 5, result[i].status);
                 Assert.Equal(-1, result[i].generalErrorId);
             }
+
+            var text = new List<WriteParameterValueRequestItem> { new WriteParameterValueRequestItem { id = 300, dataType = 11, value = "text" } };
+            Assert.Throws<System.NotSupportedException>(() => node.Manager.WriteParameterValues(Device, Source, Session, text, None));
+            Assert.Equal(2, node.Requests.Count);
         }
 
         [Fact]
@@ -294,6 +298,27 @@ namespace RPCCommunication.Tests
 
             Assert.Equal("hello", Encoding.UTF8.GetString(result.echoedMessage));
             Assert.Equal(-1, result.generalErrorId);
+        }
+
+        [Fact]
+        public void TestServiceEchoAnswersConcurrentCallersWithoutWaitingOutTheTimeout()
+        {
+            using var node = new ControllerNode();
+            node.Answer = Echo;
+            node.Manager.SetWaitResponseTimeoutMs(10000);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+
+            System.Threading.Tasks.Parallel.For(1, 9, source =>
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    string text = source + ":" + i;
+                    TestServiceResponse result = node.Manager.TestServiceEcho(Device, (byte)source, Session, Encoding.UTF8.GetBytes(text), None);
+                    Assert.Equal(text, Encoding.UTF8.GetString(result.echoedMessage));
+                }
+            });
+
+            Assert.True(watch.ElapsedMilliseconds < 10000);
         }
 
         [Fact]
