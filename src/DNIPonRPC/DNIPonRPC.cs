@@ -244,12 +244,12 @@ namespace DNIPonRPC
                                 skipped = EOF_locate - 1;
                                 if (DNIPdata[skipped] == DLE)
                                     skipped--;
-                                CRC += (byte)DNIPdata[skipped];
+                                CRC += DNIPdata[skipped];
 
                                 skipped--;
                                 if (DNIPdata[skipped] == DLE)
                                     skipped--;
-                                CRC += (ushort)((int)DNIPdata[skipped] << 8);
+                                CRC += (ushort)(DNIPdata[skipped] << 8);
 
                                 // Check crc
                                 if (CalculateCRC(CRCdata) == CRC)
@@ -298,7 +298,7 @@ namespace DNIPonRPC
         static ushort UpdateCRC(byte cData, ushort wCRC)
         {
             wCRC = (ushort)((wCRC >> 8) | (wCRC << 8));
-            wCRC ^= (ushort)cData;
+            wCRC ^= cData;
             wCRC ^= (ushort)((wCRC & 0xff) >> 4);
             wCRC ^= (ushort)((wCRC << 8) << 4);
             wCRC ^= (ushort)((wCRC & 0xff) << 4 << 1);

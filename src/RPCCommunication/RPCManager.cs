@@ -239,13 +239,13 @@ namespace RPCCommunication
             message.messageHeader.sessionId.SetValue(sessionId);
             message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.ReadAlarms);
             message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.ReadAlarmsRequest.ReadAlarmHistory);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.deviceId.SetValue(deviceId);
             message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
             message.applicationPayload = new RPCLTReadAlarmHistoryRequest();
 
-            ((RPCLTReadAlarmHistoryRequest)message.applicationPayload).eventId.SetValue((UInt32)eventId);
-            ((RPCLTReadAlarmHistoryRequest)message.applicationPayload).searchType.SetValue((Byte)searchType);
+            ((RPCLTReadAlarmHistoryRequest)message.applicationPayload).eventId.SetValue(eventId);
+            ((RPCLTReadAlarmHistoryRequest)message.applicationPayload).searchType.SetValue(searchType);
 
             request = new RPCRequest();
             request.sent = message;
@@ -342,13 +342,13 @@ namespace RPCCommunication
             message.messageHeader.sessionId.SetValue(sessionId);
             message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.ReadLogs);
             message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.ReadLogsRequest.ReadLogItems);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.deviceId.SetValue(deviceId);
             message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
             message.applicationPayload = new RPCLTReadLogItemsRequest();
 
-            ((RPCLTReadLogItemsRequest)message.applicationPayload).maxRecords.SetValue((Byte)maxRecords);
-            ((RPCLTReadLogItemsRequest)message.applicationPayload).startIndex.SetValue((Byte)0);
+            ((RPCLTReadLogItemsRequest)message.applicationPayload).maxRecords.SetValue(maxRecords);
+            ((RPCLTReadLogItemsRequest)message.applicationPayload).startIndex.SetValue(0);
 
 
             RPCRequest request = new RPCRequest();
@@ -445,16 +445,16 @@ namespace RPCCommunication
                 message.messageHeader.sessionId.SetValue(sessionId);
                 message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.ReadLogs);
                 message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.ReadLogsRequest.ReadLogData);
-                message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+                message.messageHeader.deviceId.SetValue(deviceId);
                 message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
                 message.applicationPayload = new RPCLTReadLogDataRequest();
 
-                ((RPCLTReadLogDataRequest)message.applicationPayload).logId.SetValue((UInt16)logId);
-                ((RPCLTReadLogDataRequest)message.applicationPayload).globalParameterId.SetValue((UInt32)parameterId);
-                ((RPCLTReadLogDataRequest)message.applicationPayload).startTime.SetValue((UInt32)startLocalWinterTimeSec);
-                ((RPCLTReadLogDataRequest)message.applicationPayload).endTime.SetValue((UInt32)endLocalWinterTimeSec);
+                ((RPCLTReadLogDataRequest)message.applicationPayload).logId.SetValue(logId);
+                ((RPCLTReadLogDataRequest)message.applicationPayload).globalParameterId.SetValue(parameterId);
+                ((RPCLTReadLogDataRequest)message.applicationPayload).startTime.SetValue(startLocalWinterTimeSec);
+                ((RPCLTReadLogDataRequest)message.applicationPayload).endTime.SetValue(endLocalWinterTimeSec);
                 ((RPCLTReadLogDataRequest)message.applicationPayload).serviceMethod.SetValue(serviceMethod);
-                ((RPCLTReadLogDataRequest)message.applicationPayload).snapShotRate.SetValue((UInt32)snapShotRate);
+                ((RPCLTReadLogDataRequest)message.applicationPayload).snapShotRate.SetValue(snapShotRate);
 
                 RPCRequest request = new RPCRequest();
                 request.sent = message;
@@ -808,7 +808,7 @@ namespace RPCCommunication
             ((RPCBasicEKCAuthorizationRequest)message.applicationPayload).authorizationType.SetValue((Byte)RPCLTMessageHeader.LoginType.RemoteControllerAccess);
             ((RPCBasicEKCAuthorizationRequest)message.applicationPayload).passcode.SetValue(passcode);
             ((RPCBasicEKCAuthorizationRequest)message.applicationPayload).indentification = new RPCByteArray((Int16)(Encoding.UTF8.GetByteCount(identification) + 1));
-            ((RPCBasicEKCAuthorizationRequest)message.applicationPayload).indentification.SetValue((byte[])Encoding.UTF8.GetBytes(identification));
+            ((RPCBasicEKCAuthorizationRequest)message.applicationPayload).indentification.SetValue(Encoding.UTF8.GetBytes(identification));
 
             request = new RPCRequest();
             request.sent = message;
@@ -980,12 +980,12 @@ namespace RPCCommunication
                 message.messageHeader.sessionId.SetValue(sessionId);
                 message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.FileTransfer);
                 message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.FileTransferRequest.ReadDataFile);
-                message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+                message.messageHeader.deviceId.SetValue(deviceId);
                 message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
                 message.applicationPayload = new RPCReadFileRequest();
 
-                ((RPCReadFileRequest)message.applicationPayload).fileName.SetValue((string)fileName);
+                ((RPCReadFileRequest)message.applicationPayload).fileName.SetValue(fileName);
 
                 request = new RPCRequest();
                 request.sent = message;
@@ -1102,7 +1102,7 @@ namespace RPCCommunication
                 message.messageHeader.sessionId.SetValue(sessionId);
                 message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.FileTransfer);
                 message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.FileTransferRequest.ACK);
-                message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+                message.messageHeader.deviceId.SetValue(deviceId);
                 message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
                 message.applicationPayload = new RPCAckRWFile();
@@ -1225,14 +1225,14 @@ namespace RPCCommunication
             message.messageHeader.sessionId.SetValue(sessionId);
             message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.FileTransfer);
             message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.FileTransferRequest.WriteDataFile);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.deviceId.SetValue(deviceId);
             message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
             message.applicationPayload = new RPCLTWriteFileRequest();
 
-            ((RPCLTWriteFileRequest)message.applicationPayload).fileName.SetValue((string)fileName);
-            ((RPCLTWriteFileRequest)message.applicationPayload).fileSize.SetValue((UInt32)fileSize);
-            ((RPCLTWriteFileRequest)message.applicationPayload).hashValue.SetValue((Byte[])hashValue);
+            ((RPCLTWriteFileRequest)message.applicationPayload).fileName.SetValue(fileName);
+            ((RPCLTWriteFileRequest)message.applicationPayload).fileSize.SetValue(fileSize);
+            ((RPCLTWriteFileRequest)message.applicationPayload).hashValue.SetValue(hashValue);
 
             var request = new RPCRequest();
             request.sent = message;
@@ -1321,7 +1321,7 @@ namespace RPCCommunication
                     message.messageHeader.sessionId.SetValue(sessionId);
                     message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.FileTransfer);
                     message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.FileTransferRequest.DataRWFile);
-                    message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+                    message.messageHeader.deviceId.SetValue(deviceId);
                     message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
                     // The block holds 508 bytes, or whatever remains. When fileSize is an exact
@@ -1473,11 +1473,11 @@ namespace RPCCommunication
                 message.messageHeader.sessionId.SetValue(sessionId);
                 message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.FileTransfer);
                 message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.FileTransferRequest.ReadDirectoryContent);
-                message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+                message.messageHeader.deviceId.SetValue(deviceId);
                 message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
                 message.applicationPayload = new RPCReadDirectoryContentRequest();
-                ((RPCReadDirectoryContentRequest)message.applicationPayload).pathName.SetValue((string)fileName);
+                ((RPCReadDirectoryContentRequest)message.applicationPayload).pathName.SetValue(fileName);
 
                 // Too many retries - abort
                 if (errorCounter > 4)
@@ -1570,7 +1570,7 @@ namespace RPCCommunication
                     message.messageHeader.sessionId.SetValue(sessionId);
                     message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.FileTransfer);
                     message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.FileTransferRequest.ACK);
-                    message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+                    message.messageHeader.deviceId.SetValue(deviceId);
                     message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
                     message.applicationPayload = new RPCAckRWFile();
@@ -1691,7 +1691,7 @@ namespace RPCCommunication
             message.messageHeader.sessionId.SetValue(sessionId);
             message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.Test);
             message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.TestServiceRequest.Test);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.deviceId.SetValue(deviceId);
             message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
             message.applicationPayload = new RPCTestService((short)echoMessage.Length);
@@ -1754,9 +1754,9 @@ namespace RPCCommunication
                 message.messageHeader.msdId.SetValue(sourceId);
             }
             message.messageHeader.sessionId.SetValue(sessionId);
-            message.messageHeader.serviceType.SetValue((byte)serviceType);
-            message.messageHeader.serviceRequest.SetValue((byte)serviceRequest);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.serviceType.SetValue(serviceType);
+            message.messageHeader.serviceRequest.SetValue(serviceRequest);
+            message.messageHeader.deviceId.SetValue(deviceId);
             message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
             message.applicationPayload = new RPCTestService((short)echoMessage.Length);
@@ -1860,7 +1860,7 @@ namespace RPCCommunication
             message.messageHeader.sessionId.SetValue(sessionId);
             message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.GeneralCommand);
             message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.GeneralCommandRequest.ReadInterface);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.deviceId.SetValue(deviceId);
 
             request = new RPCRequest();
             request.sent = message;
@@ -1935,7 +1935,7 @@ namespace RPCCommunication
             message.messageHeader.sessionId.SetValue(sessionId);
             message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.GeneralCommand);
             message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.GeneralCommandRequest.ReadStatusInfo);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.deviceId.SetValue(deviceId);
 
             request = new RPCRequest();
             request.sent = message;
@@ -2000,7 +2000,7 @@ namespace RPCCommunication
             message.messageHeader.sessionId.SetValue(sessionId);
             message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.GeneralCommand);
             message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.GeneralCommandRequest.GetDeviceId);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.deviceId.SetValue(deviceId);
             message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
             request = new RPCRequest();
@@ -2063,7 +2063,7 @@ namespace RPCCommunication
             message.messageHeader.sessionId.SetValue(sessionId);
             message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.GeneralCommand);
             message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.GeneralCommandRequest.SetDeviceId);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.deviceId.SetValue(deviceId);
             message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
             message.applicationPayload = new RPCSetDeviceIdRequest();
@@ -2129,7 +2129,7 @@ namespace RPCCommunication
             message.messageHeader.sessionId.SetValue(sessionId);
             message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.GeneralCommand);
             message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.GeneralCommandRequest.TimeSync);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.deviceId.SetValue(deviceId);
             message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
             message.applicationPayload = new RPCTimeSyncRequest();
@@ -2198,7 +2198,7 @@ namespace RPCCommunication
             message.messageHeader.sessionId.SetValue(sessionId);
             message.messageHeader.serviceType.SetValue((byte)RPCLTMessageHeader.ServiceType.GeneralCommand);
             message.messageHeader.serviceRequest.SetValue((byte)RPCLTMessageHeader.GeneralCommandRequest.Wink);
-            message.messageHeader.deviceId.SetValue((UInt16)deviceId);
+            message.messageHeader.deviceId.SetValue(deviceId);
             message.messageHeader.SetMessageCategory(RPCLTMessageHeader.MessageCategory.Request);
 
             request = new RPCRequest();
