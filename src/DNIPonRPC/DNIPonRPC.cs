@@ -84,14 +84,14 @@ namespace DNIPonRPC
             
             // The CRC covers control, frame number, both length bytes and the unescaped payload,
             // never the markers or the doubled DLEs.
-            byte[] crardata = new byte[RPCdata.Length + 4];
-            crardata[0] = RPC;
-            crardata[1] = FF;
-            crardata[2] = (byte)(RPCdata.Length >> 8);
-            crardata[3] = (byte)RPCdata.Length;
-            Array.Copy(RPCdata, RPCdata.GetLowerBound(0), crardata, 4, RPCdata.Length);
+            byte[] crcData = new byte[RPCdata.Length + 4];
+            crcData[0] = RPC;
+            crcData[1] = FF;
+            crcData[2] = (byte)(RPCdata.Length >> 8);
+            crcData[3] = (byte)RPCdata.Length;
+            Array.Copy(RPCdata, RPCdata.GetLowerBound(0), crcData, 4, RPCdata.Length);
 
-            ushort calculatedCrc = CalculateCRC(crardata);
+            ushort calculatedCrc = CalculateCRC(crcData);
            
             // CRC goes high byte first.
             crcByteArray[0] = (byte)(calculatedCrc >> 8);
@@ -124,7 +124,7 @@ namespace DNIPonRPC
             const byte SEARCH = 0x00;
             const byte DATA = 0x01;
             const byte END = 0x02;
-            const byte CALIDATE = 0x03;
+            const byte VALIDATE = 0x03;
 
             int DLE_locate = 0;
             int EOF_locate = 0;
@@ -212,9 +212,9 @@ namespace DNIPonRPC
                                     operation = 0xFF;
                                     break;
                                 }
-                                operation = CALIDATE;
+                                operation = VALIDATE;
 
-                                // The step back plus the loop increment handle END and CALIDATE
+                                // The step back plus the loop increment handle END and VALIDATE
                                 // without using up a byte.
                                 i--;
                                 break;
@@ -225,7 +225,7 @@ namespace DNIPonRPC
                                 break;
                             }
                            
-                        case CALIDATE:
+                        case VALIDATE:
                             if (temp_dataType == RPC)
                             {
                                 Array.Resize(ref validData, validDataIndex);

@@ -177,7 +177,7 @@ namespace RPCCommunication
 
                 // All CAN managers share one myk connection, so the connection state is checked
                 // once per manager rather than for each one.
-                foreach (TCANopenMng cANOpenMng in _CANOpenMngs)
+                foreach (TCANopenMng canOpenMng in _CANOpenMngs)
                 {
                     if (!myk.VCanConnected)
                     {
@@ -189,8 +189,8 @@ namespace RPCCommunication
                         return false;
                     }
 
-                    cANOpenMng.OnProcessRemoteRequest += new TCANopenMng.EventHandlerRequestCompleted(OnProcessRemoteRequest);
-                    cANOpenMng.OnRemoteRequestCompleted += new TCANopenMng.EventHandlerRequestCompleted(OnRemoteRequestCompleted);
+                    canOpenMng.OnProcessRemoteRequest += new TCANopenMng.EventHandlerRequestCompleted(OnProcessRemoteRequest);
+                    canOpenMng.OnRemoteRequestCompleted += new TCANopenMng.EventHandlerRequestCompleted(OnRemoteRequestCompleted);
                 }
             }
             catch
@@ -216,14 +216,14 @@ namespace RPCCommunication
                     serial.DataReceived -= new SerialPortBLE.dataReceived(_dataReceivedSerial);
                 }
 
-                foreach (TCANopenMng cANOpenMng in _CANOpenMngs)
+                foreach (TCANopenMng canOpenMng in _CANOpenMngs)
                 {
                     // For each manager the shared myk connection is dropped and closed again, once
                     // per manager.
                     myk.VCanConnected = false;
-                    cANOpenMng.OnProcessRemoteRequest -= new TCANopenMng.EventHandlerRequestCompleted(OnProcessRemoteRequest);
-                    cANOpenMng.OnRemoteRequestCompleted -= new TCANopenMng.EventHandlerRequestCompleted(OnRemoteRequestCompleted);
-                    cANOpenMng.Quit();
+                    canOpenMng.OnProcessRemoteRequest -= new TCANopenMng.EventHandlerRequestCompleted(OnProcessRemoteRequest);
+                    canOpenMng.OnRemoteRequestCompleted -= new TCANopenMng.EventHandlerRequestCompleted(OnRemoteRequestCompleted);
+                    canOpenMng.Quit();
                     myk.CloseConnection();
                 }
             }
@@ -250,7 +250,7 @@ namespace RPCCommunication
                     }
                 }
 
-                foreach (TCANopenMng cANOpenMng in _CANOpenMngs)
+                foreach (TCANopenMng canOpenMng in _CANOpenMngs)
                 {
                     if (myk.VCanConnected)
                     {
@@ -287,11 +287,11 @@ namespace RPCCommunication
                     serial.Send(data);
                 }
 
-                foreach (TCANopenMng cANOpenMng in _CANOpenMngs)
+                foreach (TCANopenMng canOpenMng in _CANOpenMngs)
                 {
                     // The asynchronous write's outcome is not awaited, so true only means the
                     // write was queued without throwing.
-                    cANOpenMng.WriteDomainAsync(targetNodeID, sdoTransferAddress, data);
+                    canOpenMng.WriteDomainAsync(targetNodeID, sdoTransferAddress, data);
                 }
             }
             catch
@@ -305,9 +305,9 @@ namespace RPCCommunication
         {
             try
             {
-                foreach (TCANopenMng cANOpenMng in _CANOpenMngs)
+                foreach (TCANopenMng canOpenMng in _CANOpenMngs)
                 {
-                    cANOpenMng.WriteDomainAsync(targetNodeID, sdoTransferAddress, data);
+                    canOpenMng.WriteDomainAsync(targetNodeID, sdoTransferAddress, data);
                 }
             }
             catch
@@ -398,9 +398,9 @@ namespace RPCCommunication
                     nodeId = (byte)(defaultCANOpenMng.NodeID | 0x80);
                 }
 
-                foreach (TCANopenMng cANOpenMng in _CANOpenMngs)
+                foreach (TCANopenMng canOpenMng in _CANOpenMngs)
                 {
-                    nodeId = (byte)(cANOpenMng.NodeID);
+                    nodeId = (byte)(canOpenMng.NodeID);
                 }
             }
             catch

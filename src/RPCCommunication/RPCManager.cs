@@ -106,18 +106,18 @@ namespace RPCCommunication
         /// Subscribes this manager to the channel's incoming frames. Calling it twice with the same
         /// channel subscribes twice, and each frame is then handled twice.
         /// </summary>
-        public void SetRPCCommunicator(ChannelInterface channnel)
+        public void SetRPCCommunicator(ChannelInterface channel)
         {
-            this._communicator = channnel;
-            channnel.DataReceived += new dataReceived(ProcessRPCRemoteRequestCompleted);
+            this._communicator = channel;
+            channel.DataReceived += new dataReceived(ProcessRPCRemoteRequestCompleted);
         }
 
         /// <summary>
         /// Detaches the handler but keeps _communicator, so later sends still go to this channel.
         /// </summary>
-        public void RemoveRPCCommunicator(ChannelInterface channnel)
+        public void RemoveRPCCommunicator(ChannelInterface channel)
         {
-            channnel.DataReceived -= ProcessRPCRemoteRequestCompleted;
+            channel.DataReceived -= ProcessRPCRemoteRequestCompleted;
         }
 
         /// <summary>
@@ -297,11 +297,11 @@ namespace RPCCommunication
                         {
                             if (response.properties[i].value != null)
                             {
-                                ReadAlarmHistoryResponse.AlarmProperty archive_si = new ReadAlarmHistoryResponse.AlarmProperty();
-                                archive_si.id       = response.properties[i].parameterId.GetValue();
-                                archive_si.dataType = response.properties[i].dataType.GetValue();
-                                archive_si.value    = response.properties[i].value.GetStringValue();
-                                retVal.properties.Add(archive_si);
+                                ReadAlarmHistoryResponse.AlarmProperty alarmProperty = new ReadAlarmHistoryResponse.AlarmProperty();
+                                alarmProperty.id       = response.properties[i].parameterId.GetValue();
+                                alarmProperty.dataType = response.properties[i].dataType.GetValue();
+                                alarmProperty.value    = response.properties[i].value.GetStringValue();
+                                retVal.properties.Add(alarmProperty);
                             }
                         }
                     }
@@ -403,9 +403,9 @@ namespace RPCCommunication
             return retVal;
         }
 
-        public async Task<ReadLogDataResponse> ReadLogDataAsync(ushort deviceId, byte sourceId, UInt16 sessionId, ushort logId, UInt32 parameterId, UInt32 startLocalWinterTimeSec, UInt32 endLocalWinterTimeSecs, UInt32 snapShotRate, CancellationToken cancellationToken)
+        public async Task<ReadLogDataResponse> ReadLogDataAsync(ushort deviceId, byte sourceId, UInt16 sessionId, ushort logId, UInt32 parameterId, UInt32 startLocalWinterTimeSec, UInt32 endLocalWinterTimeSec, UInt32 snapShotRate, CancellationToken cancellationToken)
         {
-            return await Task.Run(() => ReadLogData(deviceId, sourceId, sessionId, logId, parameterId, startLocalWinterTimeSec, endLocalWinterTimeSecs, snapShotRate, cancellationToken), cancellationToken);
+            return await Task.Run(() => ReadLogData(deviceId, sourceId, sessionId, logId, parameterId, startLocalWinterTimeSec, endLocalWinterTimeSec, snapShotRate, cancellationToken), cancellationToken);
         }
 
         /// <summary>
@@ -936,10 +936,10 @@ namespace RPCCommunication
             List<byte[]> readData = new List<byte[]>();
             Int64 fileRealSize = 0;
             // The block number field is 4 bytes, taken from the size of a UInt32.
-            int nMsgIDSize = Marshal.SizeOf(currentBlockNumber);
+            int blockNumberSize = Marshal.SizeOf(currentBlockNumber);
             // Eight bytes of the message length are not file data. Together with the block number,
             // 12 bytes are subtracted from each message to get the data length.
-            int nMsgTypeSize = 8;
+            int headerSize = 8;
             byte errorCounter = 0;
 
 
@@ -1007,7 +1007,7 @@ namespace RPCCommunication
                     if (receiveMessage.GetApplicationType() == RPCMessage.ApplicationType.DataRWFile)
                     {
                         UInt32 blockNumber = ((RPCDataRWFile)receiveMessage.applicationPayload).blockNumber.GetValue();
-                        int dataLength = receiveMessage.Length - nMsgTypeSize - nMsgIDSize;
+                        int dataLength = receiveMessage.Length - headerSize - blockNumberSize;
                         this.Debug("Data received packet  number: " + blockNumber + " with byte size: " + dataLength);
                         // Bit 31 flags the last block, so it is masked off before the sequence
                         // number is compared. The first valid reply must carry block 1.
@@ -1138,7 +1138,7 @@ namespace RPCCommunication
                     if (receiveMessage.GetApplicationType() == RPCMessage.ApplicationType.DataRWFile)
                     {
                         UInt32 blockNumber = ((RPCDataRWFile)receiveMessage.applicationPayload).blockNumber.GetValue();
-                        int dataLength = receiveMessage.Length - nMsgTypeSize - nMsgIDSize;
+                        int dataLength = receiveMessage.Length - headerSize - blockNumberSize;
                         this.Debug("Data received packet  number: " + blockNumber + " with byte size: " + dataLength);
                         if ((blockNumber & 0x7FFFFFFF) == (currentBlockNumber + 1))
                         {
@@ -1450,8 +1450,8 @@ namespace RPCCommunication
             UInt32 currentBlockNumber = 0;
             var message = new RPCMessage();
             var response = new ReadDirectoryContentResponse();
-            int nMsgIDSize = Marshal.SizeOf(currentBlockNumber);
-            int nMsgTypeSize = 8;
+            int blockNumberSize = Marshal.SizeOf(currentBlockNumber);
+            int headerSize = 8;
 
 
 
@@ -1516,7 +1516,7 @@ namespace RPCCommunication
                     {
                         // Get data from server response
                         UInt32 blockNumber = ((RPCDataRWFile)message.applicationPayload).blockNumber.GetValue();
-                        int dataLength = message.Length - nMsgTypeSize - nMsgIDSize;
+                        int dataLength = message.Length - headerSize - blockNumberSize;
                         // Check if we received the expected block
                         if ((blockNumber & 0x7FFFFFFF) == (currentBlockNumber + 1))
                         {
@@ -1604,7 +1604,7 @@ namespace RPCCommunication
                         {
                             // Get data from server response
                             UInt32 blockNumber = ((RPCDataRWFile)message.applicationPayload).blockNumber.GetValue();
-                            int dataLength = message.Length - nMsgTypeSize - nMsgIDSize;
+                            int dataLength = message.Length - headerSize - blockNumberSize;
                             // Check if we received the expected block
                             if ((blockNumber & 0x7FFFFFFF) == (currentBlockNumber + 1))
                             {
@@ -2106,16 +2106,16 @@ namespace RPCCommunication
             return retVal;
         }
 
-        public async Task<TimeSyncResponse> TimeSyncAsync(ushort deviceId, byte sourceId, UInt16 sessionId, UInt32 currentTimeSec, SByte currentTimeDS, UInt32 curreNextDsChangeSec, SByte curreNextDsChangeDS, CancellationToken cancellationToken)
+        public async Task<TimeSyncResponse> TimeSyncAsync(ushort deviceId, byte sourceId, UInt16 sessionId, UInt32 currentTimeSec, SByte currentTimeDS, UInt32 nextDsChangeSec, SByte nextDsChangeDS, CancellationToken cancellationToken)
         {
-            return await Task.Run (() => TimeSync(deviceId, sourceId, sessionId, currentTimeSec, currentTimeDS, curreNextDsChangeSec, curreNextDsChangeDS, cancellationToken), cancellationToken);
+            return await Task.Run (() => TimeSync(deviceId, sourceId, sessionId, currentTimeSec, currentTimeDS, nextDsChangeSec, nextDsChangeDS, cancellationToken), cancellationToken);
         }
 
         /// <summary>
         /// Sends the current time and the next daylight-saving change. Each is given as seconds
         /// plus a signed offset.
         /// </summary>
-        public TimeSyncResponse TimeSync(ushort deviceId, byte sourceId, UInt16 sessionId, UInt32 currentTimeSec, SByte currentTimeDS, UInt32 curreNextDsChangeSec, SByte curreNextDsChangeDS, CancellationToken cancellationToken)
+        public TimeSyncResponse TimeSync(ushort deviceId, byte sourceId, UInt16 sessionId, UInt32 currentTimeSec, SByte currentTimeDS, UInt32 nextDsChangeSec, SByte nextDsChangeDS, CancellationToken cancellationToken)
         {
             TimeSyncResponse retVal = new TimeSyncResponse();
             RPCMessage message = new RPCMessage();
@@ -2136,8 +2136,8 @@ namespace RPCCommunication
 
             ((RPCTimeSyncRequest)message.applicationPayload).currentTime.time.SetValue(currentTimeSec);
             ((RPCTimeSyncRequest)message.applicationPayload).currentTime.daylightSavingOffset.SetValue(currentTimeDS);
-            ((RPCTimeSyncRequest)message.applicationPayload).nextDsChange.time.SetValue(curreNextDsChangeSec);
-            ((RPCTimeSyncRequest)message.applicationPayload).nextDsChange.daylightSavingOffset.SetValue(curreNextDsChangeDS);
+            ((RPCTimeSyncRequest)message.applicationPayload).nextDsChange.time.SetValue(nextDsChangeSec);
+            ((RPCTimeSyncRequest)message.applicationPayload).nextDsChange.daylightSavingOffset.SetValue(nextDsChangeDS);
 
             request = new RPCRequest();
             request.sent = message;

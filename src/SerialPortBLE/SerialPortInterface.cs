@@ -282,9 +282,9 @@ namespace SerialPortBLE
 
             // tempData is passed by ref and after a match holds the extracted frame, not the whole
             // buffer.
-            byte t_message = dnipValidator.extractValidDNIPMessage(ref tempData);
+            byte packetStatus = dnipValidator.extractValidDNIPMessage(ref tempData);
 
-            if (t_message == DNIPonRPC.DNIPonRPC.DNIPonRPC_PACKET_STATUS.PACKET_RPC)
+            if (packetStatus == DNIPonRPC.DNIPonRPC.DNIPonRPC_PACKET_STATUS.PACKET_RPC)
             {
                 // After a frame is dispatched, the bytes that follow it stay buffered and are
                 // decoded in turn, so a second frame arriving in the same burst is kept.
@@ -299,8 +299,8 @@ namespace SerialPortBLE
                 if (rest.Length > 0)
                     decodeSerialStream(new byte[0]);
             }
-            else if ((t_message == DNIPonRPC.DNIPonRPC.DNIPonRPC_PACKET_STATUS.PACKET_CMD)
-                        || (t_message == DNIPonRPC.DNIPonRPC.DNIPonRPC_PACKET_STATUS.PACKET_SW_VERSION))
+            else if ((packetStatus == DNIPonRPC.DNIPonRPC.DNIPonRPC_PACKET_STATUS.PACKET_CMD)
+                        || (packetStatus == DNIPonRPC.DNIPonRPC.DNIPonRPC_PACKET_STATUS.PACKET_SW_VERSION))
             {
                 // Command and software-version frames are consumed and discarded without raising
                 // an event; the bytes after them are kept as after an RPC frame.
