@@ -354,6 +354,7 @@ namespace RPCCommunication.Tests
 
             Assert.Equal(frame, node.Received.Single());
             byte[] reply = Assert.Single(result);
+            Assert.True(SpinWait.SpinUntil(() => raw.Count > 0, 5000));
             Assert.Equal(raw.Single(), reply.Take(12).ToArray());
             Assert.Equal(new byte[] { 0xDE, 0xAD, 0xBE, 0xEF }, raw.Single().Skip(8));
         }
