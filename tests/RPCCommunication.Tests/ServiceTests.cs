@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -345,7 +346,7 @@ namespace RPCCommunication.Tests
         public void ExternalRequestSendsTheFrameUnchanged()
         {
             using var node = new ControllerNode();
-            var raw = new List<byte[]>();
+            var raw = new BlockingCollection<byte[]>();
             node.Tool.DataReceived += arg => raw.Add(arg.ReceivedData);
             node.Answer = Echo;
             byte[] frame = { 0x04, Source, 0x00, 0x01, 0xFF, 0x01, 0x00, 0x05, 0xDE, 0xAD, 0xBE, 0xEF };
@@ -354,9 +355,10 @@ namespace RPCCommunication.Tests
 
             Assert.Equal(frame, node.Received.Single());
             byte[] reply = Assert.Single(result);
-            Assert.True(SpinWait.SpinUntil(() => raw.Count > 0, 5000));
-            Assert.Equal(raw.Single(), reply.Take(12).ToArray());
-            Assert.Equal(new byte[] { 0xDE, 0xAD, 0xBE, 0xEF }, raw.Single().Skip(8));
+            Assert.True(raw.TryTake(out byte[] delivered, 5000));
+            Assert.Empty(raw);
+            Assert.Equal(delivered, reply.Take(12).ToArray());
+            Assert.Equal(new byte[] { 0xDE, 0xAD, 0xBE, 0xEF }, delivered.Skip(8));
         }
 
         [Fact]
